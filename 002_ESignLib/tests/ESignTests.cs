@@ -166,6 +166,34 @@ namespace ESignLib.Tests
         }
 
         [Fact]
+        public void RawSignWritesRawSigAndCannotBeAppendedTo()
+        {
+            var file = NewFile("doc.txt");
+            ReadKey();
+            sign.UseRawSign = true;
+            Assert.True(sign.SignFile(file, false), sign.ErrorStr);
+            Assert.True(File.Exists(file + ".raw.sig"));
+            Assert.False(File.Exists(file + ".p7s"));
+
+            Assert.False(sign.AppendSignToFile(file, false));
+            Assert.Equal("Додавання підпису до простого підпису не підтримується", sign.ErrorStr);
+        }
+
+        [Fact]
+        public void AppendSignToFileWithoutResignIfSignedRefusesItsOwnP7s()
+        {
+            var file = NewFile("doc.txt");
+            ReadKey();
+            Assert.True(sign.SignFile(file, false), sign.ErrorStr);
+            var signedBefore = File.ReadAllText(file + ".p7s");
+
+            sign.ResignIfSigned = false;
+            Assert.False(sign.AppendSignToFile(file + ".p7s", false));
+            Assert.Equal("Файл вже підписан користувачем. Перепідписати? - ні", sign.ErrorStr);
+            Assert.Equal(signedBefore, File.ReadAllText(file + ".p7s"));
+        }
+
+        [Fact]
         public void ClearPrivKeyForgetsTheKey()
         {
             ReadKey();

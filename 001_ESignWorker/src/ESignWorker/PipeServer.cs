@@ -48,9 +48,13 @@ namespace ESignWorker
                     case "SET_DEFAULT_SETTINGS":
                         return Do(e, e.SetDefaultSettings(a.Length > 1 && a[1] == "1"));
                     case "SIGN_FILE":
-                        // SIGN_FILE|path|<0/1>
+                        // SIGN_FILE|path|<0/1>|hash|raw
+                        e.UseHashSign = a.Length > 3 && a[3] == "1"; e.UseRawSign = a.Length > 4 && a[4] == "1";
                         return Do(e, e.SignFile(a[1], a.Length > 2 && a[2] == "1"));
                     case "APPEND_SIGN":
+                        // APPEND_SIGN|path|<0/1>|hash|raw|resign
+                        e.UseHashSign = a.Length > 3 && a[3] == "1"; e.UseRawSign = a.Length > 4 && a[4] == "1";
+                        e.ResignIfSigned = a.Length > 5 && a[5] == "1";
                         return Do(e, e.AppendSignToFile(a[1], a.Length > 2 && a[2] == "1"));
                     case "READ_KEY_FILE":
                         return Do(e, e.ReadPrivKeyFromFile(a[1], a[2]));
