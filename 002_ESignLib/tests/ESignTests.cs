@@ -194,6 +194,29 @@ namespace ESignLib.Tests
         }
 
         [Fact]
+        public void HashSignKeepsTheSignatureInMemoryForTheNextAppend()
+        {
+            var file = NewFile("doc.txt");
+            ReadKey();
+            sign.UseHashSign = true;
+            Assert.False(sign.AppendSignToFile(file, false));
+            Assert.Equal("Підпис відсутній", sign.ErrorStr);
+
+            Assert.True(sign.SignFile(file, false), sign.ErrorStr);
+            Assert.False(File.Exists(file + ".p7s"));
+            Assert.True(sign.AppendSignToFile(file, false), sign.ErrorStr);
+            Assert.Equal(Signed, sign.ErrorStr);
+
+            // A second signer appends, and the signature in memory then holds both.
+            Assert.True(sign.ClearPrivKey(), sign.ErrorStr);
+            Assert.True(sign.ReadPrivKeyFromMedia("petrenko-2", "Petrenko"), sign.ErrorStr);
+            Assert.True(sign.AppendSignToFile(file, false), sign.ErrorStr);
+            sign.ResignIfSigned = false;
+            Assert.False(sign.AppendSignToFile(file, false));
+            Assert.Equal("Файл вже підписан користувачем. Перепідписати? - ні", sign.ErrorStr);
+        }
+
+        [Fact]
         public void ClearPrivKeyForgetsTheKey()
         {
             ReadKey();

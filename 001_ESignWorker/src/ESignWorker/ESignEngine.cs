@@ -20,6 +20,8 @@ namespace ESignWorker
         private int errorCode;
         public bool UseHashSign = false;
         public bool UseRawSign = false;
+        // The signature that the hash path keeps in memory, for the next hash-mode append.
+        private string hashSign = "";
         /// <summary>
         /// When true, an existing signature by the same user is removed and replaced. When false,
         /// the operation stops with an error.
@@ -241,6 +243,7 @@ namespace ESignWorker
                         errorStr = IEUSignCP.GetErrorDesc(errorCode);
                         return false;
                     }
+                    hashSign = sign;
                 }
                 else
                 {
@@ -332,7 +335,7 @@ namespace ESignWorker
             // Hash mode works on an in-memory signature string, not on a ".p7s" file.
             if (UseHashSign)
             {
-                string hash = "", sign = "", addSign = "";
+                string hash = "", sign = "", addSign = hashSign;
 
                 if (addSign == "")
                 {
@@ -397,6 +400,7 @@ namespace ESignWorker
                     errorStr = IEUSignCP.GetErrorDesc(errorCode);
                     return false;
                 }
+                hashSign = sign;
             }
             else
             {
