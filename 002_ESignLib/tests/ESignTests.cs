@@ -217,6 +217,25 @@ namespace ESignLib.Tests
         }
 
         [Fact]
+        public void FailuresAfterASuccessAnswerTheirOwnErrorText()
+        {
+            var file = NewFile("doc.txt");
+            ReadKey();
+            Assert.True(sign.SignFile(file, false), sign.ErrorStr);
+            sign.UseHashSign = true;
+            Assert.False(sign.SignFile(Path.Combine(dir, "missing.txt"), false));
+            Assert.NotEqual(Signed, sign.ErrorStr);
+
+            Assert.True(sign.ClearPrivKey(), sign.ErrorStr);
+            var cleared = sign.ErrorStr;
+            Assert.False(sign.ReadPrivKeyFromMedia("ivanenko-1", "Petrenko"));
+            var wrongPassword = sign.ErrorStr;
+            Assert.NotEqual(cleared, wrongPassword);
+            Assert.False(sign.ReadPrivKeyFromMedia("petrenko-2", "Sidorenko"));
+            Assert.NotEqual(wrongPassword, sign.ErrorStr);
+        }
+
+        [Fact]
         public void ClearPrivKeyForgetsTheKey()
         {
             ReadKey();

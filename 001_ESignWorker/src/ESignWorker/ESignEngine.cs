@@ -200,12 +200,7 @@ namespace ESignWorker
                     errorCode = HashFile(inFile, certType, ref hash);
                     if (errorCode != (int)EU_ERROR_CODE.NONE)
                     {
-                        // For FILE_READ, ErrorStr is not updated, so it may still hold an earlier
-                        // message.
-                        if (errorCode != (int)EU_ERROR_CODE.FILE_READ)
-                        {
-                            errorStr = IEUSignCP.GetErrorDesc(errorCode);
-                        }
+                        errorStr = IEUSignCP.GetErrorDesc(errorCode);
                         return false;
                     }
                     if (UseRawSign)
@@ -385,10 +380,7 @@ namespace ESignWorker
                 errorCode = HashFile(inFile, certType, ref hash);
                 if (errorCode != (int)EU_ERROR_CODE.NONE)
                 {
-                    if (errorCode != (int)EU_ERROR_CODE.FILE_READ)
-                    {
-                        errorStr = IEUSignCP.GetErrorDesc(errorCode);
-                    }
+                    errorStr = IEUSignCP.GetErrorDesc(errorCode);
                     return false;
                 }
 
@@ -756,8 +748,7 @@ namespace ESignWorker
                     errorCode = IEUSignCP.EnumKeyMediaDevices(devType, devIdx, out devDescr);
                     if (errorCode != (int)EU_ERROR_CODE.NONE)
                     {
-                        // The failure paths in this method leave ErrorStr unchanged, so only
-                        // ErrorCode reflects the error.
+                        errorStr = IEUSignCP.GetErrorDesc(errorCode);
                         return false;
                     }
                     errorCode = IEUSignCP.GetPrivatekeyMediaEx(devDescr, out keyMedia);
@@ -768,6 +759,7 @@ namespace ESignWorker
                 }
                 if (errorCode != (int)EU_ERROR_CODE.NONE)
                 {
+                    errorStr = IEUSignCP.GetErrorDesc(errorCode);
                     return false;
                 }
                 // The password is put into the media descriptor after selection, so it is used for
@@ -777,6 +769,7 @@ namespace ESignWorker
                 errorCode = IEUSignCP.ReadPrivateKey(keyMedia, out CertOwnerInfo);
                 if (errorCode != (int)EU_ERROR_CODE.NONE)
                 {
+                    errorStr = IEUSignCP.GetErrorDesc(errorCode);
                     return false;
                 }
                 errorCode = (int)EU_ERROR_CODE.NONE;
