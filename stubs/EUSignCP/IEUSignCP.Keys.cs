@@ -85,8 +85,7 @@ namespace EUSignCP
                 var mask = ((KeyParameter)pbkdf2.GenerateDerivedMacParameters(masked.Length * 8)).GetKey();
                 var d = new BigInteger(1, masked.Select((b, i) => (byte)(b ^ mask[i])).ToArray());
                 // DSTU 4145 public keys are Q = -dG.
-                if (d.SignValue == 0 || d.CompareTo(Curve.N) >= 0 ||
-                    !Curve.G.Multiply(d).Negate().Normalize().Equals(publicKey.Normalize()))
+                if (!Curve.G.Multiply(d).Negate().Normalize().Equals(publicKey.Normalize()))
                 {
                     return (int)EU_ERROR_CODE.BAD_PRIVATE_KEY;
                 }

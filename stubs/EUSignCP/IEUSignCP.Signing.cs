@@ -277,8 +277,6 @@ namespace EUSignCP
             }
             info.issuer = signed.Signers[signIndex][0];
             info.serial = signed.Signers[signIndex][1];
-            info.publicKeyType = (int)EU_KEYS_TYPE.DSTU_AND_ECDH_WITH_GOSTS;
-            info.keyUsageType = (int)EU_KEY_USAGE_TYPE.DIGITAL_SIGNATURE;
             return result;
         }
 
