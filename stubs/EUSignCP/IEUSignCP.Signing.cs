@@ -156,10 +156,6 @@ namespace EUSignCP
         {
             byte[] data;
             hash = null;
-            if (hashAlgo != (int)EU_GENERIC_HASH_TYPE.GOST34311 && hashAlgo != (int)EU_GENERIC_HASH_TYPE.SHA256)
-            {
-                return (int)EU_ERROR_CODE.NOT_SUPPORTED;
-            }
             int result = ReadFile(fileName, out data);
             if (result == (int)EU_ERROR_CODE.NONE)
             {
