@@ -166,6 +166,22 @@ namespace ESignLib.Tests
         }
 
         [Fact]
+        public void AppendSignToFileAddsASecondSignerToAnExistingP7s()
+        {
+            var file = NewFile("lease.txt");
+            Assert.True(sign.InitLib(null), sign.ErrorStr);
+            Assert.True(sign.ReadPrivKeyFromMedia("petrenko-2", "Petrenko"), sign.ErrorStr);
+            Assert.True(sign.SignFile(file, false), sign.ErrorStr);
+
+            Assert.True(sign.ClearPrivKey(), sign.ErrorStr);
+            Assert.True(sign.ReadPrivKeyFromMedia("ivanenko-1", "Ivanenko"), sign.ErrorStr);
+            Assert.True(sign.AppendSignToFile(file, false), sign.ErrorStr);
+            Assert.Equal(2, Signers(file + ".p7s"));
+            Assert.Contains("DATA\t" + Convert.ToBase64String(File.ReadAllBytes(file)), File.ReadAllText(file + ".p7s"));
+            Assert.Empty(Directory.GetFiles(dir, "*.tmp"));
+        }
+
+        [Fact]
         public void RawSignWritesRawSigAndCannotBeAppendedTo()
         {
             var file = NewFile("doc.txt");

@@ -397,8 +397,8 @@ namespace ESignWorker
             else
             {
                 alreadySigned = false;
-                // Only a ".p7s" input can be an existing container. Any other file is always
-                // signed as new data.
+                // Only a ".p7s" input can be an existing container. Any other file is signed as
+                // data, into its own ".p7s".
                 string ext = Path.GetExtension(inFile).ToLower();
                 if (ext == ".p7s")
                 {
@@ -460,10 +460,11 @@ namespace ESignWorker
                     }
                 }
 
-                if (alreadySigned)
+                if (alreadySigned || File.Exists(outFile))
                 {
                     // When the file is already signed, the append reads the stripped temp file and
-                    // writes straight over outFile.
+                    // writes straight over outFile. An existing outFile that the user has not
+                    // signed is added to into the temp file, which then replaces outFile.
                     errorCode = IEUSignCP.AppendSignFile(inFile, alreadySigned ? tmpFile : outFile,
                         alreadySigned ? outFile : tmpFile, externalSign);
                 }
