@@ -169,15 +169,22 @@ namespace ESignLib.Tests
         public void AppendSignToFileAddsASecondSignerToAnExistingP7s()
         {
             var file = NewFile("lease.txt");
+            var act = NewFile("act.txt");
             Assert.True(sign.InitLib(null), sign.ErrorStr);
             Assert.True(sign.ReadPrivKeyFromMedia("petrenko-2", "Petrenko"), sign.ErrorStr);
             Assert.True(sign.SignFile(file, false), sign.ErrorStr);
+            Assert.True(sign.SignFile(act, false), sign.ErrorStr);
 
             Assert.True(sign.ClearPrivKey(), sign.ErrorStr);
             Assert.True(sign.ReadPrivKeyFromMedia("ivanenko-1", "Ivanenko"), sign.ErrorStr);
             Assert.True(sign.AppendSignToFile(file, false), sign.ErrorStr);
             Assert.Equal(2, Signers(file + ".p7s"));
             Assert.Contains("DATA\t" + Convert.ToBase64String(File.ReadAllBytes(file)), File.ReadAllText(file + ".p7s"));
+
+            // Given the ".p7s" that only the other signer signed, the signature goes into it.
+            Assert.True(sign.AppendSignToFile(act + ".p7s", false), sign.ErrorStr);
+            Assert.Equal(2, Signers(act + ".p7s"));
+            Assert.False(File.Exists(act + ".p7s.p7s"));
             Assert.Empty(Directory.GetFiles(dir, "*.tmp"));
         }
 

@@ -397,6 +397,7 @@ namespace ESignWorker
             else
             {
                 alreadySigned = false;
+                bool isContainer = false;
                 // Only a ".p7s" input can be an existing container. Any other file is signed as
                 // data, into its own ".p7s".
                 string ext = Path.GetExtension(inFile).ToLower();
@@ -405,6 +406,7 @@ namespace ESignWorker
                     if (File.Exists(inFile))
                     {
                         errorCode = IEUSignCP.IsFileAlreadySigned(inFile, out alreadySigned);
+                        isContainer = errorCode == (int)EU_ERROR_CODE.NONE;
                         if (errorCode != (int)EU_ERROR_CODE.NONE)
                         {
                             errorStr = IEUSignCP.GetErrorDesc(errorCode);
@@ -419,11 +421,11 @@ namespace ESignWorker
                 }
 
                 string origFile = inFile;
-                if (alreadySigned)
+                if (isContainer)
                 {
-                    // Removes the four-character ".p7s" from the name to get the data file. For
-                    // example, "doc.pdf.p7s" becomes "doc.pdf", and the output goes back to
-                    // "doc.pdf.p7s".
+                    // A signed container, whoever signed it, is added to: the four-character
+                    // ".p7s" is removed from the name to get the data file. For example,
+                    // "doc.pdf.p7s" becomes "doc.pdf", and the output goes back to "doc.pdf.p7s".
                     inFile = origFile.Substring(0, origFile.Length - 4);
                 }
 
