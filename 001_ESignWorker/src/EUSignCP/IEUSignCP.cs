@@ -676,11 +676,12 @@ namespace EUSignCP
                         tmpPtr = new System.IntPtr((tmpPtr.ToInt64() + EUMarshal.PTR_SIZE));
                     }
 
-                    // The library block must be freed with its own certificate-list free call
-                    // before FreeData releases the out slot.
+                    // The library block must be freed with its own certificate-list free call,
+                    // and the slot cleared, before FreeData releases the out slot.
                     if (freeData)
                     {
                         IEUSignCP.EUFreeReceiversCertificates(ptr);
+                        Marshal.WriteIntPtr(_intDataPtr, IntPtr.Zero);
                         FreeData();
                     }
                     return result;
