@@ -26,7 +26,9 @@ namespace ESignWorker
                         var args = PipeProtocol.Parse(req);
                         bool stop;
                         string resp = Execute(engine, args, out stop);
-                        Write(pipe, resp);
+                        // A client that left before its reply ends only its own connection.
+                        try { Write(pipe, resp); }
+                        catch { if (!stop) break; }
                         if (stop) return;
                     }
                 }
