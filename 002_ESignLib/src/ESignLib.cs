@@ -83,6 +83,7 @@ namespace ESignLib
                 // instead of starting a second one.
                 if (process == null || process.HasExited)
                 {
+                    process?.Dispose();
                     try { process = new ProcessHolder(exe); } catch { process = null; }
                 }
 
@@ -114,14 +115,16 @@ namespace ESignLib
                 // Waits at most 2 seconds for the worker to exit; it is not killed if it is still
                 // running.
                 try { process?.Wait(); } catch { }
+                process?.Dispose();
 
                 pipe = null;
                 process = null;
+                AppDomain.CurrentDomain.ProcessExit -= OnProcessExit;
             }
         }
     }
 
-    internal sealed class ProcessHolder
+    internal sealed class ProcessHolder : IDisposable
     {
         private Process p;
         public bool HasExited
@@ -150,6 +153,8 @@ namespace ESignLib
         {
             try { if (p != null && !p.HasExited) p.WaitForExit(2000); } catch { }
         }
+
+        public void Dispose() => p?.Dispose();
     }
 
     internal static class PipeProtocol
