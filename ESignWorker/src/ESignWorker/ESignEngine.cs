@@ -180,7 +180,7 @@ namespace ESignWorker
             if (String.IsNullOrEmpty(filePath))
             {
                 errorStr = "Файл для підпису не обрано";
-                return false; ;
+                return false;
             }
 
             string inFile, outFile;
@@ -311,7 +311,7 @@ namespace ESignWorker
             if (String.IsNullOrEmpty(filePath))
             {
                 errorStr = "Файл для підпису не обрано";
-                return false; ;
+                return false;
             }
 
             string inFile, outFile;
@@ -601,14 +601,14 @@ namespace ESignWorker
         private int HashFile(string fileName,
             int certKeyType, ref string hash)
         {
-            byte[] hashAlgo = null;
+            byte[] hashAlgoParameters = null;
 
             IntPtr context = IntPtr.Zero;
 
 
             // DSTU keys are hashed with GOST 34.311 and every other key type with SHA-256, so the
             // hash matches the signing algorithm.
-            int keyTypeFormer = (certKeyType == (int)IEUSignCP.EU_KEYS_TYPE.DSTU_AND_ECDH_WITH_GOSTS) ?
+            int hashAlgo = (certKeyType == (int)IEUSignCP.EU_KEYS_TYPE.DSTU_AND_ECDH_WITH_GOSTS) ?
                 (int)EU_GENERIC_HASH_TYPE.GOST34311 : (int)EU_GENERIC_HASH_TYPE.SHA256;
 
             // A separate context is used for hashing and is freed on both the success and the
@@ -619,8 +619,8 @@ namespace ESignWorker
                 return errorCode;
             }
 
-            errorCode = IEUSignCP.CtxHashFile(context, keyTypeFormer,
-                hashAlgo, fileName, out hash);
+            errorCode = IEUSignCP.CtxHashFile(context, hashAlgo,
+                hashAlgoParameters, fileName, out hash);
             if (errorCode != (int)EU_ERROR_CODE.NONE)
             {
                 IEUSignCP.CtxFree(context);
@@ -696,22 +696,19 @@ namespace ESignWorker
                     return true;
                 }
 
-                string file = keyPath;
-                string password = pwd;
-
-                if (string.IsNullOrEmpty(file))
+                if (string.IsNullOrEmpty(keyPath))
                 {
                     errorStr = "Не вказано файл з особистим ключем";
                     return false;
                 }
 
                 // An empty password is rejected here, before the library is ever called.
-                if (string.IsNullOrEmpty(password))
+                if (string.IsNullOrEmpty(pwd))
                 {
                     errorStr = "Не вказано пароль до файлу з особистим ключем";
                     return false;
                 }
-                errorCode = IEUSignCP.ReadPrivateKeyFile(file, password, out CertOwnerInfo);
+                errorCode = IEUSignCP.ReadPrivateKeyFile(keyPath, pwd, out CertOwnerInfo);
                 if (errorCode != (int)EU_ERROR_CODE.NONE)
                 {
                     errorStr = IEUSignCP.GetErrorDesc(errorCode);
