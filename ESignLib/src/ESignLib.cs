@@ -168,10 +168,10 @@ namespace ESignLib
         /// Builds "command|arg1|arg2..." with each argument escaped; the command itself is not
         /// escaped.
         /// </summary>
-        public static string Make(string c, params string[] a)
+        public static string Make(string command, params string[] args)
         {
-            var sb = new StringBuilder(c);
-            foreach (var x in a) sb.Append('|').Append(Escape(x));
+            var sb = new StringBuilder(command);
+            foreach (var arg in args) sb.Append('|').Append(Escape(arg));
             return sb.ToString();
         }
 
@@ -188,56 +188,56 @@ namespace ESignLib
         /// </summary>
         public static string[] Parse(string s)
         {
-            var l = new List<string>();
-            var b = new StringBuilder();
-            bool e = false;
+            var parts = new List<string>();
+            var cur = new StringBuilder();
+            bool esc = false;
             for (int i = 0; i < s.Length; i++)
             {
                 var ch = s[i];
-                if (!e && ch == '|')
+                if (!esc && ch == '|')
                 {
-                    l.Add(Unescape(b.ToString()));
-                    b.Clear();
+                    parts.Add(Unescape(cur.ToString()));
+                    cur.Clear();
                 }
                 else
                 {
-                    b.Append(ch);
-                    if (e) e = false;
-                    else if (ch == '\\') e = true;
+                    cur.Append(ch);
+                    if (esc) esc = false;
+                    else if (ch == '\\') esc = true;
                 }
             }
-            l.Add(Unescape(b.ToString()));
-            return l.ToArray();
+            parts.Add(Unescape(cur.ToString()));
+            return parts.ToArray();
         }
 
         private static string Unescape(string s)
         {
-            var x = new StringBuilder();
-            bool e = false;
+            var sb = new StringBuilder();
+            bool esc = false;
             for (int i = 0; i < s.Length; i++)
             {
                 var c = s[i];
                 // An unknown escape yields the character itself, and a trailing lone backslash is
                 // dropped.
-                if (!e && c == '\\') { e = true; continue; }
-                if (e)
+                if (!esc && c == '\\') { esc = true; continue; }
+                if (esc)
                 {
                     switch (c)
                     {
-                        case 'p': x.Append('|'); break;
-                        case 'r': x.Append('\r'); break;
-                        case 'n': x.Append('\n'); break;
-                        case '\\': x.Append('\\'); break;
-                        default: x.Append(c); break;
+                        case 'p': sb.Append('|'); break;
+                        case 'r': sb.Append('\r'); break;
+                        case 'n': sb.Append('\n'); break;
+                        case '\\': sb.Append('\\'); break;
+                        default: sb.Append(c); break;
                     }
-                    e = false;
+                    esc = false;
                 }
                 else
                 {
-                    x.Append(c);
+                    sb.Append(c);
                 }
             }
-            return x.ToString();
+            return sb.ToString();
         }
 
         public static void Write(Stream s, string v)
@@ -260,17 +260,17 @@ namespace ESignLib
 
         private static byte[] ReadN(Stream s, int n)
         {
-            var b = new byte[n];
-            int r = 0;
-            while (r < n)
+            var buf = new byte[n];
+            int off = 0;
+            while (off < n)
             {
                 // Stream.Read may return fewer bytes than asked, so reading loops; 0 means the
                 // worker closed the pipe mid-message.
-                int k = s.Read(b, r, n - r);
-                if (k <= 0) throw new EndOfStreamException();
-                r += k;
+                int r = s.Read(buf, off, n - off);
+                if (r <= 0) throw new EndOfStreamException();
+                off += r;
             }
-            return b;
+            return buf;
         }
     }
 }
