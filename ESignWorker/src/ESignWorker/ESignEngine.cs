@@ -233,11 +233,6 @@ namespace ESignWorker
                         return false;
                     }
 
-                    if (errorCode != (int)EU_ERROR_CODE.NONE)
-                    {
-                        errorStr = IEUSignCP.GetErrorDesc(errorCode);
-                        return false;
-                    }
                     hashSign = sign;
                 }
                 else
